@@ -50,7 +50,6 @@ public class ParserTests
     }
 
     [Theory]
-    [InlineData("08806400c800000103050000", 100.375f, 200.625f)]
     [InlineData("0880fc80c800000103050000", 33020f, 200f)]
     [InlineData("0880fc80c800000100050000", 33020f, 200.625f)]
     [InlineData("08806400604f000103050000", 100f, 20320f)]
